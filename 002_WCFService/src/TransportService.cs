@@ -30,14 +30,15 @@ namespace WCFService
 
             // Open the specified file, and return its contents
 
-            TransactedFile file = 
+            using (TransactedFile file = 
                 TransactedFile.Open(ResolveStorePath(name), 
-                FileMode.Open, FileAccess.Read, FileShare.Read);
+                FileMode.Open, FileAccess.Read, FileShare.Read))
+            {
+                // Passing 0 makes ReadFully start with its 32K default buffer.
+                byte[] data = ReadFully(file, 0);
 
-            // Passing 0 makes ReadFully start with its 32K default buffer.
-            byte[] data = ReadFully(file, 0);
-
-            return data;
+                return data;
+            }
         }
 
         // This operation receives a message with a filename and a stream of bytes.
