@@ -60,8 +60,11 @@ namespace WCFClient
 
       public static void PutFile(string path, string filename)
       {
-         // The read stream is never disposed, so the source file stays open until collected.
-         byte[] data = ReadFully(File.OpenRead(path + @"\" + filename), 0);
+         byte[] data;
+         using (FileStream source = File.OpenRead(path + @"\" + filename))
+         {
+            data = ReadFully(source, 0);
+         }
          proxy.PutFile(data, filename);
          Console.WriteLine("Put: {0}", filename);
       }
