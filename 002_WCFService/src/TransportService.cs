@@ -35,9 +35,7 @@ namespace WCFService
                 FileMode.Open, FileAccess.Read, FileShare.Read))
             {
                 // Passing 0 makes ReadFully start with its 32K default buffer.
-                byte[] data = ReadFully(file, 0);
-
-                return data;
+                return ReadFully(file, 0);
             }
         }
 
